@@ -1,0 +1,6 @@
+namespace PrivaTia.Network;
+
+public static class HttpClientFactory
+{
+    public static HttpClient Create(TimeSpan timeout) => new() { Timeout = timeout };
+}
