@@ -1,0 +1,95 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Json;
+using PrivaTia.Network;
+using Xunit;
+using static CalsaLia.Tests.TestSupport;
+
+namespace CalsaLia.Tests;
+
+public class ConnectionTests
+{
+    [Fact]
+    public async Task StartAsync_Registers_Pings_Heartbeats_ReconnectsAfterServerRestart_AndClosesOnDispose()
+    {
+        var media = Directory.CreateTempSubdirectory().FullName;
+        var stub = await StartStubAsync(media);
+        var port = new Uri(stub.Url).Port;
+        var states = new ConcurrentQueue<bool>();
+        var connection = new ServerConnection(WsUrl(stub), "device-1", "Test player", "audio", "plughw:0,0", () => "token-1");
+        connection.OnConnectionStateChanged += states.Enqueue;
+        connection.HeartbeatProvider = () => new HeartbeatMessage { IsPlaying = true, FileId = "a", Position = 12.5 };
+        _ = connection.StartAsync();
+
+        await WaitUntil(() => states.Contains(true) && connection.ClockSync.IsCalibrated);
+        Assert.Contains(stub.Lines, l => l.StartsWith("<- register") && l.Contains("\"deviceId\":\"device-1\"")
+            && l.Contains("\"selectedAudioDevice\":\"plughw:0,0\"") && l.Contains("\"accessToken\":\"token-1\""));
+        Assert.True(stub.Lines.Count(l => l.StartsWith("<- clockPing")) >= 3);
+        Assert.InRange(connection.ClockSync.OffsetMs, -1000, 1000);
+        await WaitUntil(() => Logged(stub, "<- heartbeat {\"isPlaying\":true,\"fileId\":\"a\",\"position\":12.5"), 8_000);
+
+        await stub.App.StopAsync(new CancellationTokenSource(500).Token);
+        await WaitUntil(() => states.Last() == false);
+        var restarted = await StartStubAsync(media, port);
+        await WaitUntil(() => Logged(restarted, "<- register") && connection.IsConnected);
+
+        await connection.DisposeAsync();
+        await WaitUntil(() => Logged(restarted, "Device disconnected"));
+        await restarted.App.StopAsync();
+    }
+
+    [Fact]
+    public async Task ServerCommands_RaiseTheirEvents()
+    {
+        var media = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(media, "schedule.json"), """{"date":"2026-12-13","timeZone":"Etc/UTC","scheduleName":"Main","slots":[]}""");
+        var stub = await StartStubAsync(media);
+        var connection = new ServerConnection(WsUrl(stub), "device-1", "Test player", "audio");
+        var heard = new ConcurrentQueue<string>();
+        connection.OnScheduleDataReceived += m => heard.Enqueue("schedule " + m.ScheduleName);
+        connection.OnFileManifestReceived += m => heard.Enqueue("manifest " + m.Files.Count);
+        connection.OnPlaybackStateReceived += _ => heard.Enqueue("playbackState");
+        connection.OnIdentifyReceived += _ => heard.Enqueue("identify");
+        connection.OnShowAdoptionCodeReceived += m => heard.Enqueue("code " + m.Code);
+        connection.OnAdoptedReceived += m => heard.Enqueue($"adopted {m.AccountName} {m.AccessToken}");
+        connection.OnCheckUpdateReceived += () => heard.Enqueue("checkUpdate");
+        connection.OnStartLogsReceived += () => heard.Enqueue("startLogs");
+        connection.OnStopLogsReceived += () => heard.Enqueue("stopLogs");
+        connection.OnWifiConfigReceived += _ => heard.Enqueue("wifiConfig");
+        connection.OnConfigureReceived += _ => heard.Enqueue("configure");
+        connection.OnRebootReceived += () => heard.Enqueue("reboot");
+        connection.OnResyncReceived += () => heard.Enqueue("resync");
+        _ = connection.StartAsync();
+        await WaitUntil(() => connection.IsConnected);
+
+        using var http = new HttpClient { BaseAddress = new Uri(stub.Url) };
+        await http.PostAsJsonAsync("/send/showAdoptionCode", new { code = "482913" });
+        await http.PostAsJsonAsync("/send/adopted", new { accountName = "Cafe", accessToken = "tok" });
+        foreach (var type in new[] { "identify", "checkUpdate", "startLogs", "stopLogs", "wifiConfig", "configure", "reboot", "resync" })
+            await http.PostAsync("/send/" + type, null);
+
+        var expected = new[] { "schedule Main", "manifest 0", "playbackState", "code 482913", "adopted Cafe tok", "identify",
+            "checkUpdate", "startLogs", "stopLogs", "wifiConfig", "configure", "reboot", "resync" };
+        await WaitUntil(() => expected.All(heard.Contains));
+        await connection.DisposeAsync();
+        await stub.App.StopAsync();
+    }
+
+    [Fact]
+    public async Task Reports_ReachTheServer()
+    {
+        var stub = await StartStubAsync(Directory.CreateTempSubdirectory().FullName);
+        var connection = await ConnectAsync(stub);
+
+        await connection.SendSyncStatus("a", 50, "downloading");
+        await connection.SendLogData(["line one", "line two"]);
+        await connection.SendWifiStatus(new WifiStatusMessage());
+        await connection.SendWifiNetworks(new WifiNetworkListMessage { Networks = { new WifiNetworkInfo { Ssid = "Shop", Signal = 70 } } });
+
+        await WaitUntil(() => Logged(stub, "<- syncStatus {\"fileId\":\"a\",\"progress\":50,\"status\":\"downloading\"}")
+            && Logged(stub, "<- logData {\"lines\":[\"line one\",\"line two\"]}")
+            && Logged(stub, "<- wifiStatus {}")
+            && Logged(stub, "<- wifiNetworks {\"networks\":[{\"ssid\":\"Shop\",\"signal\":70}]}"));
+        await connection.DisposeAsync();
+        await stub.App.StopAsync();
+    }
+}
