@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CalsaLiaServer;
 using PrivaTia.Network;
 
@@ -50,4 +51,27 @@ internal static class TestSupport
     }
 
     public static bool Logged(StubServer stub, string text) => stub.Lines.Any(l => l.Contains(text));
+}
+
+/// <summary>Forwards every call to the real object and records it.</summary>
+public class CallRecorder<T> : System.Reflection.DispatchProxy where T : class
+{
+    private T _target = null!;
+    public ConcurrentQueue<(string Name, object?[]? Args)> Calls { get; } = new();
+
+    public static (T Proxy, CallRecorder<T> Recorder) Wrap(T target)
+    {
+        var proxy = Create<T, CallRecorder<T>>();
+        var recorder = (CallRecorder<T>)(object)proxy;
+        recorder._target = target;
+        return (proxy, recorder);
+    }
+
+    public object?[][] Of(string name) => Calls.Where(c => c.Name == name).Select(c => c.Args ?? []).ToArray();
+
+    protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+    {
+        Calls.Enqueue((method!.Name, args));
+        return method.Invoke(_target, args);
+    }
 }
