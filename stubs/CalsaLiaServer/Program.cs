@@ -34,7 +34,9 @@ namespace CalsaLiaServer
         {
             var builder = WebApplication.CreateBuilder(args);
             _media = Path.GetFullPath(builder.Configuration["media"] ?? "media");
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             App = builder.Build();
+            App.Lifetime.ApplicationStopping.Register(() => { foreach (var socket in _devices.Keys) socket.Abort(); });
             App.UseWebSockets();
             App.Map("/ws", HandleDeviceAsync);
             App.MapGet("/api/audio/{fileId}", (string fileId, HttpRequest request) =>

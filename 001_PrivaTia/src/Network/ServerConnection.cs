@@ -747,7 +747,7 @@ public class ServerConnection : IDisposable, IAsyncDisposable
     // Local IP address detection
     // -------------------------------------------------------------------------
 
-    private static string? GetLocalIpAddress()
+    public static string? GetLocalIpAddress()
     {
         try
         {

@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using PrivaTia.Audio;
+using PrivaTia.Config;
+using PrivaTia.Network;
+using PrivaTia.Schedule;
+
+namespace CalsaLia.Player.Desktop
+{
+    /// <summary>
+    /// Creates the engine's parts from the settings, joins them, ticks playback every 100 ms and
+    /// publishes a fresh PlayerSnapshot after each tick.
+    /// </summary>
+    public sealed class PlayerEngine : IAsyncDisposable
+    {
+        private readonly DeviceConfig _config;
+        private readonly ServerConnection _connection;
+        private readonly FileCacheManager _cache;
+        private readonly LocalScheduleResolver _resolver;
+        private readonly MpvAudioPlayer _player;
+        private readonly AudioSyncManager _sync;
+        // Schedule updates arrive on the receive loop; ticks must not see the slots change midway.
+        private readonly object _tickLock = new();
+        private readonly CancellationTokenSource _cts = new();
+        private readonly string _version = typeof(PlayerEngine).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+        private Task? _connectionTask;
+        private Task? _tickTask;
+        private bool _everConnected;
+
+        public PlayerSnapshot Snapshot { get; private set; } = PlayerSnapshot.Empty;
+        public event Action<PlayerSnapshot>? SnapshotChanged;
+
+        public PlayerEngine(DeviceConfig config)
+        {
+            _config = config;
+            Func<string?> token = () => _config.AccessToken;
+            _player = new MpvAudioPlayer(config.AudioOutput, config.SelectedAudioDevice);
+            _connection = new ServerConnection(config.ServerUrl, config.DeviceId, config.Name, config.Role, config.SelectedAudioDevice, token);
+            var ramDir = string.IsNullOrEmpty(config.RamHotDir) ? null : config.RamHotDir;
+            _cache = new FileCacheManager(config.ServerUrl, token, config.CacheDir, ramDir, config.RamCapMb * 1024 * 1024, () => _player.IsPlaying, config.MetaDir);
+            _resolver = new LocalScheduleResolver(config.MetaDir);
+            _sync = new AudioSyncManager(_player, _cache, _resolver);
+            _sync.SetInitialGlobalSpeed(config.GlobalSpeed);
+            _sync.OnGlobalSpeedLearned += speed => { _config.GlobalSpeed = speed; _config.Save(); };
+
+            _connection.OnScheduleDataReceived += schedule => { lock (_tickLock) _resolver.UpdateSchedule(schedule); };
+            _connection.OnFileManifestReceived += manifest => _ = _cache.HandleFileManifest(manifest);
+            _connection.OnPlaybackStateReceived += _sync.HandlePlaybackState;
+            _connection.OnConnectionStateChanged += online => { _everConnected |= online; _sync.SetOnlineStatus(online); };
+            _cache.OnSyncStatusReport += _connection.SendSyncStatus;
+            _connection.HeartbeatProvider = () => new HeartbeatMessage
+            {
+                IsPlaying = _player.IsPlaying,
+                FileId = _player.CurrentFileId,
+                Position = Math.Max(0, _player.GetPosition()),
+                DriftMs = _sync.CurrentDriftMs
+            };
+        }
+
+        public void Start()
+        {
+            if (string.IsNullOrEmpty(_config.ServerUrl))
+                Console.WriteLine("[Engine] No server URL set: playing from the cached schedule only");
+            else
+                _connectionTask = _connection.StartAsync();
+            _tickTask = TickLoopAsync(_cts.Token);
+        }
+
+        private async Task TickLoopAsync(CancellationToken token)
+        {
+            using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(100));
+            while (await timer.WaitForNextTickAsync(token).ConfigureAwait(false))
+            {
+                try
+                {
+                    lock (_tickLock)
+                    {
+                        _sync.ClockOffsetMs = _connection.ClockSync.OffsetMs;
+                        _sync.Tick();
+                    }
+                    Snapshot = BuildSnapshot();
+                    SnapshotChanged?.Invoke(Snapshot);
+                }
+                catch (Exception ex) { Console.WriteLine($"[Engine] Tick error: {ex.Message}"); }
+            }
+        }
+
+        private PlayerSnapshot BuildSnapshot()
+        {
+            var clock = _connection.ClockSync;
+            var connected = _connection.IsConnected;
+            var playing = _player.IsPlaying;
+            var slots = _resolver.ResolvedSlots;
+            var slotIndex = CurrentSlotIndex(clock.OffsetMs);
+            var next = slotIndex >= 0 && slots.Count > 0 ? slots[(slotIndex + 1) % slots.Count] : null;
+            var ramDir = _config.RamHotDir;
+            var (totalRamMb, freeRamMb) = ReadMemoryMb();
+            return new PlayerSnapshot
+            {
+                DeviceName = _config.Name,
+                Version = _version,
+                Role = _config.Role,
+                AccountName = _config.AccountName,
+                IpAddress = ServerConnection.GetLocalIpAddress() ?? "",
+                OnlineIntent = _connectionTask is { IsCompleted: false },
+                IsConnected = connected,
+                StatusText = StatusText(connected, playing),
+                IsPlaying = playing,
+                TrackName = playing ? _sync.CurrentTrackName : null,
+                PlaylistName = playing ? _sync.CurrentPlaylistName : null,
+                Position = Math.Max(0, _player.GetPosition()),
+                Duration = _player.GetDuration(),
+                DriftMs = _sync.CurrentDriftMs,
+                NextFileName = next?.FileName,
+                NextPlaylistName = next?.PlaylistName,
+                NextStartTime = next?.StartTime,
+                GlobalSpeed = _sync.GlobalSpeed,
+                ClockOffsetMs = clock.OffsetMs,
+                RoundTripMs = clock.RoundTripMs,
+                Calibrated = clock.IsCalibrated,
+                CachedFileCount = _cache.CachedFileCount,
+                FreeSpaceMb = _cache.FreeSpaceMb,
+                RamHotCount = _cache.RamHotCount,
+                RamUsedMb = Directory.Exists(ramDir) ? new DirectoryInfo(ramDir).EnumerateFiles().Sum(f => f.Length) / (1024 * 1024) : 0,
+                RamCapMb = _config.RamCapMb,
+                RamEnabled = !string.IsNullOrEmpty(ramDir),
+                CacheTier = _player.CurrentFileId is { } id && _cache.IsHot(id) ? "ram" : "sd",
+                FreeRamMb = freeRamMb,
+                TotalRamMb = totalRamMb,
+                ScheduleName = _resolver.ScheduleName,
+                TimeZone = _resolver.TimeZone,
+                CurrentSlotIndex = slotIndex,
+                TotalSlotsToday = slots.Count,
+            };
+        }
+
+        private string StatusText(bool connected, bool playing)
+        {
+            var what = playing ? "playing" : "idle";
+            if (string.IsNullOrEmpty(_config.ServerUrl)) return $"No server set — {what} from cache";
+            if (connected) return $"Online — {what}";
+            return _everConnected ? $"Offline — {what} from cache, reconnecting" : $"Connecting to {_config.ServerUrl}…";
+        }
+
+        // The slot the schedule's clock is in now, found as AudioSyncManager finds it.
+        private int CurrentSlotIndex(double offsetMs)
+        {
+            try
+            {
+                var tz = TimeZoneInfo.FindSystemTimeZoneById(_resolver.TimeZone ?? "Pacific/Auckland");
+                var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMilliseconds(offsetMs), tz);
+                return _resolver.FindActiveSlot(TimeOnly.FromDateTime(localNow)).Index;
+            }
+            catch { return -1; }
+        }
+
+        private static (long Total, long Free) ReadMemoryMb()
+        {
+            try
+            {
+                var lines = File.ReadAllLines("/proc/meminfo");
+                long Kb(string key) => long.Parse(lines.First(l => l.StartsWith(key)).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);
+                return (Kb("MemTotal:") / 1024, Kb("MemAvailable:") / 1024);
+            }
+            catch { return (0, 0); }
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _cts.Cancel();
+            try { if (_tickTask != null) await _tickTask; } catch (OperationCanceledException) { }
+            await _connection.DisposeAsync();
+            _player.Dispose();
+            Console.WriteLine("[Engine] Stopped");
+        }
+    }
+}
