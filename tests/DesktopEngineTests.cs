@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using CalsaLia.Player.Desktop;
 using CalsaLiaServer;
 using PrivaTia.Config;
@@ -45,6 +46,39 @@ public class DesktopEngineTests
         Assert.InRange(s.Position, 4, 30);
         Assert.Equal(60, s.Duration, 1);
         Assert.Equal("sd", s.CacheTier);
+        await stub.App.StopAsync();
+    }
+
+    [Fact]
+    public async Task ServerCommands_Identify_Adoption_AndLogs_ShowInSnapshotSettingsAndServer()
+    {
+        var stub = await StartStubAsync(Directory.CreateTempSubdirectory().FullName);
+        var config = NewConfig(stub);
+        await using var engine = new PlayerEngine(config);
+        engine.Start();
+        await WaitUntil(() => engine.Snapshot.IsConnected);
+        using var http = new HttpClient { BaseAddress = new Uri(stub.Url) };
+
+        await http.PostAsync("/send/identify", null);
+        await WaitUntil(() => engine.Snapshot.IsIdentifying);
+
+        await http.PostAsync("/send/showAdoptionCode", JsonContent.Create(new { code = "482913" }));
+        await WaitUntil(() => engine.Snapshot is { IsWaitingForAdoption: true, AdoptionCode: "482913" });
+        await http.PostAsync("/send/adopted", JsonContent.Create(new { accountName = "Corner Cafe", accessToken = "secret-1" }));
+        await WaitUntil(() => engine.Snapshot is { IsWaitingForAdoption: false, AccountName: "Corner Cafe" });
+        var saved = File.ReadAllText(Path.Combine(config.MetaDir, "..", "config.json"));
+        Assert.Contains("\"AccessToken\": \"secret-1\"", saved);
+        Assert.Contains("\"AccountName\": \"Corner Cafe\"", saved);
+
+        await http.PostAsync("/send/startLogs", null);
+        await WaitUntil(() => Logged(stub, "Sending logs to the server"));
+        Console.WriteLine("[Test] line while logs are on");
+        await WaitUntil(() => Logged(stub, "<- logData") && Logged(stub, "[Test] line while logs are on"));
+        await http.PostAsync("/send/stopLogs", null);
+        await WaitUntil(() => Logged(stub, "Log sending stopped"));
+        Console.WriteLine("[Test] line after stopLogs");
+        await Task.Delay(1500);
+        Assert.False(Logged(stub, "line after stopLogs"));
         await stub.App.StopAsync();
     }
 }

@@ -12,7 +12,8 @@ namespace CalsaLia.Player.Desktop
     {
         private readonly TextBlock _title = new() { FontSize = 24, FontWeight = FontWeight.Bold };
         private readonly TextBlock _status = new() { FontSize = 16 };
-        private readonly TextBlock _banner = new() { FontSize = 20, FontWeight = FontWeight.Bold, Padding = new Avalonia.Thickness(8), IsVisible = false };
+        private readonly TextBlock _banner = new() { FontSize = 20, FontWeight = FontWeight.Bold, Padding = new Avalonia.Thickness(8), Background = Brushes.Gold, IsVisible = false };
+        private readonly TextBlock _code = new() { FontSize = 32, FontWeight = FontWeight.Bold, IsVisible = false };
         private readonly TextBlock _details = new() { FontFamily = new FontFamily("monospace"), FontSize = 13 };
 
         public MainWindow()
@@ -27,7 +28,7 @@ namespace CalsaLia.Player.Desktop
                     Margin = new Avalonia.Thickness(16),
                     Spacing = 8,
                     Orientation = Orientation.Vertical,
-                    Children = { _title, _status, _banner, _details }
+                    Children = { _title, _status, _banner, _code, _details }
                 }
             };
             Show(PlayerSnapshot.Empty);
@@ -37,10 +38,15 @@ namespace CalsaLia.Player.Desktop
         {
             _title.Text = string.IsNullOrEmpty(s.DeviceName) ? "CalsaLia Player" : s.DeviceName;
             _status.Text = s.StatusText;
+            _banner.IsVisible = s.IsIdentifying;
+            _banner.Text = $"IDENTIFYING — this is {s.DeviceName}";
+            _code.IsVisible = s.IsWaitingForAdoption;
+            _code.Text = $"Adoption code: {s.AdoptionCode}";
             _details.Text = string.Join(Environment.NewLine,
                 $"Version      {s.Version}   Role {s.Role}   IP {s.IpAddress}",
                 $"Account      {s.AccountName ?? "(not adopted)"}",
                 $"Connection   {(s.IsConnected ? "connected" : "disconnected")}{(s.OnlineIntent ? "" : " (offline mode)")}",
+                $"Update       {(s.UpdateReady ? $"{s.UpdateVersion} ready, applied on exit" : "none")}",
                 "",
                 $"Playing      {(s.IsPlaying ? s.TrackName : "—")}",
                 $"Playlist     {s.PlaylistName ?? "—"}",

@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PrivaTia.Audio;
 using PrivaTia.Config;
 using PrivaTia.Network;
 using PrivaTia.Schedule;
+using Velopack;
 
 namespace CalsaLia.Player.Desktop
 {
@@ -29,6 +33,13 @@ namespace CalsaLia.Player.Desktop
         private Task? _connectionTask;
         private Task? _tickTask;
         private bool _everConnected;
+        private readonly LogCapture _logs = new(Console.Out);
+        private int _tickCount;
+        private DateTime _identifyUntil;
+        private volatile string? _adoptionCode;
+        private volatile string? _statusNote;
+        private UpdateManager? _updateManager;
+        private volatile VelopackAsset? _pendingUpdate;
 
         public PlayerSnapshot Snapshot { get; private set; } = PlayerSnapshot.Empty;
         public event Action<PlayerSnapshot>? SnapshotChanged;
@@ -58,6 +69,21 @@ namespace CalsaLia.Player.Desktop
                 Position = Math.Max(0, _player.GetPosition()),
                 DriftMs = _sync.CurrentDriftMs
             };
+
+            _connection.OnIdentifyReceived += _ => { _identifyUntil = DateTime.UtcNow.AddSeconds(10); Console.WriteLine("[Engine] Identify for 10 s"); };
+            _connection.OnShowAdoptionCodeReceived += m => _adoptionCode = m?.Code;
+            _connection.OnAdoptedReceived += m =>
+            {
+                _config.AccountName = m?.AccountName;
+                _config.AccessToken = m?.AccessToken;
+                _config.Save();
+                _adoptionCode = null;
+                Console.WriteLine($"[Engine] Adopted by {m?.AccountName}");
+            };
+            _connection.OnStartLogsReceived += () => { _logs.Enabled = true; Console.WriteLine("[Engine] Sending logs to the server"); };
+            _connection.OnStopLogsReceived += () => { Console.WriteLine("[Engine] Log sending stopped"); _logs.Enabled = false; };
+            _connection.OnCheckUpdateReceived += () => _ = CheckUpdateAsync();
+            Console.SetOut(_logs);
         }
 
         public void Start()
@@ -80,6 +106,12 @@ namespace CalsaLia.Player.Desktop
                     {
                         _sync.ClockOffsetMs = _connection.ClockSync.OffsetMs;
                         _sync.Tick();
+                    }
+                    if (++_tickCount % 10 == 0 && !_logs.Lines.IsEmpty)
+                    {
+                        var batch = new List<string>();
+                        while (_logs.Lines.TryDequeue(out var line)) batch.Add(line);
+                        _ = _connection.SendLogData(batch);
                     }
                     Snapshot = BuildSnapshot();
                     SnapshotChanged?.Invoke(Snapshot);
@@ -134,15 +166,56 @@ namespace CalsaLia.Player.Desktop
                 TimeZone = _resolver.TimeZone,
                 CurrentSlotIndex = slotIndex,
                 TotalSlotsToday = slots.Count,
+                IsIdentifying = DateTime.UtcNow < _identifyUntil,
+                IsWaitingForAdoption = !string.IsNullOrEmpty(_adoptionCode),
+                AdoptionCode = _adoptionCode ?? "",
+                UpdateReady = _pendingUpdate != null,
+                UpdateVersion = _pendingUpdate?.Version.ToString(),
             };
         }
 
         private string StatusText(bool connected, bool playing)
         {
+            var note = _statusNote;
+            return note == null ? ConnectionText(connected, playing) : $"{ConnectionText(connected, playing)} · {note}";
+        }
+
+        private string ConnectionText(bool connected, bool playing)
+        {
             var what = playing ? "playing" : "idle";
             if (string.IsNullOrEmpty(_config.ServerUrl)) return $"No server set — {what} from cache";
             if (connected) return $"Online — {what}";
             return _everConnected ? $"Offline — {what} from cache, reconnecting" : $"Connecting to {_config.ServerUrl}…";
+        }
+
+        private async Task CheckUpdateAsync()
+        {
+            try
+            {
+                var manager = new UpdateManager(_config.UpdateUrl);
+                if (!manager.IsInstalled)
+                {
+                    Note("Not installed by Velopack: updates are off");
+                    return;
+                }
+                var update = await manager.CheckForUpdatesAsync();
+                if (update == null)
+                {
+                    Note($"Up to date ({manager.CurrentVersion})");
+                    return;
+                }
+                await manager.DownloadUpdatesAsync(update);
+                _updateManager = manager;
+                _pendingUpdate = update.TargetFullRelease;
+                Note($"Update {update.TargetFullRelease.Version} downloaded, applied when the program exits");
+            }
+            catch (Exception ex) { Note($"Update check failed: {ex.Message}"); }
+        }
+
+        private void Note(string text)
+        {
+            _statusNote = text;
+            Console.WriteLine($"[Update] {text}");
         }
 
         // The slot the schedule's clock is in now, found as AudioSyncManager finds it.
@@ -168,12 +241,38 @@ namespace CalsaLia.Player.Desktop
             catch { return (0, 0); }
         }
 
+        /// <summary>
+        /// Passes console output on and, while logs are on, keeps its lines for the server.
+        /// </summary>
+        private sealed class LogCapture(TextWriter inner) : TextWriter
+        {
+            private readonly StringBuilder _line = new();
+            public ConcurrentQueue<string> Lines { get; } = new();
+            public volatile bool Enabled;
+            public override Encoding Encoding => inner.Encoding;
+
+            public override void Write(char value) => Write(value.ToString());
+
+            public override void Write(string? value)
+            {
+                inner.Write(value);
+                foreach (var c in value ?? "")
+                {
+                    if (c != '\n') { _line.Append(c); continue; }
+                    if (Enabled) Lines.Enqueue(_line.ToString().TrimEnd('\r'));
+                    _line.Clear();
+                }
+            }
+        }
+
         public async ValueTask DisposeAsync()
         {
             _cts.Cancel();
             try { if (_tickTask != null) await _tickTask; } catch (OperationCanceledException) { }
             await _connection.DisposeAsync();
             _player.Dispose();
+            if (_pendingUpdate != null)
+                _updateManager?.WaitExitThenApplyUpdates(_pendingUpdate, silent: true, restart: false);
             Console.WriteLine("[Engine] Stopped");
         }
     }
