@@ -11,7 +11,7 @@ namespace CalsaLia.Player.Desktop
     public class MainWindow : Window
     {
         private readonly TextBlock _title = new() { FontSize = 24, FontWeight = FontWeight.Bold };
-        private readonly TextBlock _status = new() { FontSize = 16 };
+        private readonly TextBlock _status = new() { FontSize = 16, TextWrapping = TextWrapping.Wrap };
         private readonly TextBlock _banner = new() { FontSize = 20, FontWeight = FontWeight.Bold, Padding = new Avalonia.Thickness(8), Background = Brushes.Gold, IsVisible = false };
         private readonly TextBlock _code = new() { FontSize = 32, FontWeight = FontWeight.Bold, IsVisible = false };
         private readonly TextBlock _details = new() { FontFamily = new FontFamily("monospace"), FontSize = 13 };

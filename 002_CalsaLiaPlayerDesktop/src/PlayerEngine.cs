@@ -38,7 +38,6 @@ namespace CalsaLia.Player.Desktop
         private DateTime _identifyUntil;
         private volatile string? _adoptionCode;
         private volatile string? _statusNote;
-        private UpdateManager? _updateManager;
         private volatile VelopackAsset? _pendingUpdate;
 
         public PlayerSnapshot Snapshot { get; private set; } = PlayerSnapshot.Empty;
@@ -205,8 +204,9 @@ namespace CalsaLia.Player.Desktop
                     return;
                 }
                 await manager.DownloadUpdatesAsync(update);
-                _updateManager = manager;
                 _pendingUpdate = update.TargetFullRelease;
+                // ProcessExit comes on a normal exit and on SIGTERM alike.
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => manager.WaitExitThenApplyUpdates(update.TargetFullRelease, silent: true, restart: false);
                 Note($"Update {update.TargetFullRelease.Version} downloaded, applied when the program exits");
             }
             catch (Exception ex) { Note($"Update check failed: {ex.Message}"); }
@@ -271,8 +271,6 @@ namespace CalsaLia.Player.Desktop
             try { if (_tickTask != null) await _tickTask; } catch (OperationCanceledException) { }
             await _connection.DisposeAsync();
             _player.Dispose();
-            if (_pendingUpdate != null)
-                _updateManager?.WaitExitThenApplyUpdates(_pendingUpdate, silent: true, restart: false);
             Console.WriteLine("[Engine] Stopped");
         }
     }
