@@ -1,3 +1,4 @@
+using PrivaTia.Config;
 using PrivaTia.Network;
 using PrivaTia.Schedule;
 using PrivaTia.Sync;
@@ -72,5 +73,20 @@ public class EngineRulesTests
         var restarted = new LocalScheduleResolver(dir);
         Assert.Equal(("Main", "Etc/UTC", "2026-12-13", 3), (restarted.ScheduleName, restarted.TimeZone, restarted.ResolvedDate, restarted.ResolvedSlots.Count));
         Assert.Equal("morning", restarted.FindActiveSlot(new TimeOnly(8, 0)).Slot!.FileId);
+    }
+
+    [Fact]
+    public void DeviceConfig_FirstStartWritesDefaultsWithNewDeviceId_WhichLaterStartsKeep()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "CalsaLia", "config.json");
+        var first = DeviceConfig.Load(path);
+        Assert.True(Guid.TryParse(first.DeviceId, out _));
+        Assert.True(File.Exists(path));
+        Assert.Equal(("", "audio", 1.0), (first.ServerUrl, first.Role, first.GlobalSpeed));
+
+        first.AccountName = "Corner Cafe";
+        first.Save();
+        var again = DeviceConfig.Load(path);
+        Assert.Equal((first.DeviceId, "Corner Cafe"), (again.DeviceId, again.AccountName));
     }
 }
