@@ -1,5 +1,11 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using PrivaTia.Network;
 using Xunit;
 using static CalsaLia.Tests.TestSupport;
@@ -91,5 +97,32 @@ public class ConnectionTests
             && Logged(stub, "<- wifiNetworks {\"networks\":[{\"ssid\":\"Shop\",\"signal\":70}]}"));
         await connection.DisposeAsync();
         await stub.App.StopAsync();
+    }
+
+    [Fact]
+    public async Task SilentServer_IsAbortedAfter20Seconds_AndReconnected()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var server = builder.Build();
+        server.UseWebSockets();
+        var accepted = 0;
+        server.Map("/ws", async context =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            Interlocked.Increment(ref accepted);
+            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+        });
+        await server.StartAsync();
+        var url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var connection = new ServerConnection(url.Replace("http://", "ws://") + "/ws", "device-1", "Test player", "audio");
+        _ = connection.StartAsync();
+
+        await WaitUntil(() => accepted == 1);
+        await Task.Delay(15_000);
+        Assert.Equal(1, accepted);
+        await WaitUntil(() => accepted == 2, 20_000);
+        await connection.DisposeAsync();
+        await server.StopAsync(new CancellationTokenSource(500).Token);
     }
 }
