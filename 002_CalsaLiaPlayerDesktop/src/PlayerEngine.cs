@@ -125,7 +125,7 @@ namespace CalsaLia.Player.Desktop
             var connected = _connection.IsConnected;
             var playing = _player.IsPlaying;
             var slots = _resolver.ResolvedSlots;
-            var slotIndex = CurrentSlotIndex(clock.OffsetMs);
+            var slotIndex = _sync.CurrentSlotIndex;
             var next = slotIndex >= 0 && slots.Count > 0 ? slots[(slotIndex + 1) % slots.Count] : null;
             var ramDir = _config.RamHotDir;
             var (totalRamMb, freeRamMb) = ReadMemoryMb();
@@ -216,18 +216,6 @@ namespace CalsaLia.Player.Desktop
         {
             _statusNote = text;
             Console.WriteLine($"[Update] {text}");
-        }
-
-        // The slot the schedule's clock is in now, found as AudioSyncManager finds it.
-        private int CurrentSlotIndex(double offsetMs)
-        {
-            try
-            {
-                var tz = TimeZoneInfo.FindSystemTimeZoneById(_resolver.TimeZone ?? "Pacific/Auckland");
-                var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMilliseconds(offsetMs), tz);
-                return _resolver.FindActiveSlot(TimeOnly.FromDateTime(localNow)).Index;
-            }
-            catch { return -1; }
         }
 
         private static (long Total, long Free) ReadMemoryMb()

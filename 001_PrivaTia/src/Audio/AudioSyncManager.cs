@@ -54,6 +54,8 @@ public class AudioSyncManager
     // Current track info for UI display
     public string? CurrentTrackName { get; private set; }
     public string? CurrentPlaylistName { get; private set; }
+    /// <summary>Index of the schedule slot active at the last tick; -1 for none.</summary>
+    public int CurrentSlotIndex { get; private set; } = -1;
     public double GlobalSpeed => _globalSpeed;
     private double _speedUsedThisTrack = 1.0; // Speed at track start (for rate sample)
 
@@ -121,6 +123,7 @@ public class AudioSyncManager
         // --- Schedule-based playback ---
         if (_scheduleResolver.ResolvedSlots.Count == 0)
         {
+            CurrentSlotIndex = -1;
             // No schedule — stop playback if something is playing
             if (_player.IsPlaying)
             {
@@ -154,6 +157,7 @@ public class AudioSyncManager
         // Resolve current playback position from schedule.
         // referenceTimeMs = when this run's first slot airs (UTC epoch ms).
         var (index, slot, referenceTimeMs, localNow, resolvedTZ) = ResolveCurrentPlayback();
+        CurrentSlotIndex = index;
         if (slot?.FileId != null)
         {
             UpdateHotSet(index, slot.FileId, localNow);
