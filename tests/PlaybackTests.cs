@@ -44,7 +44,8 @@ public class PlaybackTests
         Assert.InRange((double)play[2]!, 4.0, 6.5);
         Assert.Equal(-2.0, play[3]);
 
-        await Task.Delay(1500);
+        await WaitUntil(() => mpv.GetPosition() >= 0);
+        await Task.Delay(1000);
         sync.Tick();
         Assert.InRange(mpv.GetPosition(), 5.0, 8.0);
         Assert.Equal(60, mpv.GetDuration(), 1);
