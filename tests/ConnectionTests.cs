@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -124,5 +127,54 @@ public class ConnectionTests
         await WaitUntil(() => accepted == 2, 20_000);
         await connection.DisposeAsync();
         await server.StopAsync(new CancellationTokenSource(500).Token);
+    }
+
+    [Fact]
+    public async Task ExpiredServerCertificate_IsRefused_WithTheClockSet()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=CalsaLia test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddYears(-5), DateTimeOffset.UtcNow.AddYears(5));
+        using var trustedCa = X509CertificateLoader.LoadCertificate(ca.RawData);
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(trustedCa);
+        try
+        {
+            // A valid certificate from the same trusted CA connects, so only the expiry tells them apart.
+            Assert.True(await ConnectsOverTls(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)));
+            Assert.False(await ConnectsOverTls(ca, DateTimeOffset.UtcNow.AddYears(-3), DateTimeOffset.UtcNow.AddYears(-2)));
+        }
+        finally { roots.Remove(trustedCa); }
+    }
+
+    private static async Task<bool> ConnectsOverTls(X509Certificate2 ca, DateTimeOffset notBefore, DateTimeOffset notAfter)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.Create(ca, notBefore, notAfter, RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
+        var server = builder.Build();
+        server.UseWebSockets();
+        server.Map("/ws", async context =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+        });
+        await server.StartAsync();
+        var url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var states = new ConcurrentQueue<bool>();
+        var connection = new ServerConnection(url.Replace("https://", "wss://") + "/ws", "device-1", "Test player", "audio");
+        connection.OnConnectionStateChanged += states.Enqueue;
+        _ = connection.StartAsync();
+        await WaitUntil(() => !states.IsEmpty);
+        await connection.DisposeAsync();
+        await server.StopAsync(new CancellationTokenSource(500).Token);
+        return states.First();
     }
 }

@@ -232,10 +232,11 @@ public class ServerConnection : IDisposable, IAsyncDisposable
 
     /// <summary>
     /// Custom TLS validation: on PCs without an RTC battery the system clock starts at the
-    /// kernel epoch and NTP takes several seconds to catch up — a certificate that was briefly
-    /// considered not-yet-valid or expired shouldn't brick the connection. Chain errors that
-    /// are only time-window errors are tolerated; any other chain error or SSL error
-    /// (hostname mismatch, etc.) is rejected.
+    /// kernel epoch and NTP takes several seconds to catch up — a certificate that is briefly
+    /// considered not yet valid shouldn't brick the connection. Time-window chain errors are
+    /// tolerated only while the clock is still before the server certificate's start; an expired
+    /// certificate against a set clock, any other chain error or SSL error (hostname mismatch,
+    /// etc.) is rejected.
     /// </summary>
     private static bool ValidateServerCertificate(
         object sender,
@@ -257,9 +258,11 @@ public class ServerConnection : IDisposable, IAsyncDisposable
                 if (status.Status == X509ChainStatusFlags.NoError) continue;
 
                 // These two are "the clock thinks we're outside the cert window" — which can
-                // happen on the very first boot on a Pi without RTC, before NTP catches up.
-                if (status.Status == X509ChainStatusFlags.NotTimeValid
+                // happen on the very first boot on a Pi without RTC, before NTP catches up. Once
+                // the clock has passed the certificate's start, the window error means it expired.
+                if ((status.Status == X509ChainStatusFlags.NotTimeValid
                     || status.Status == X509ChainStatusFlags.NotTimeNested)
+                    && certificate is X509Certificate2 leaf && DateTime.Now < leaf.NotBefore)
                 {
                     // Only these two flags are tolerated. Any other status rejects the whole
                     // handshake.
@@ -558,7 +561,7 @@ public class ServerConnection : IDisposable, IAsyncDisposable
 
         try
         {
-            var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("aplay", "-l")
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("aplay", "-l")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
