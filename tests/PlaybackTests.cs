@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using PrivaTia.Audio;
 using PrivaTia.Network;
@@ -83,6 +84,31 @@ public class PlaybackTests
     }
 
     [Fact]
+    public async Task LoudnessSweep_EndsWhenAnIndexedFileIsDeletedBehindTheIndex()
+    {
+        var media = Directory.CreateTempSubdirectory().FullName;
+        var size = new FileInfo(WriteWav(media, "gone", 1)).Length;
+        var stub = await StartStubAsync(media);
+        var cache = new FileCacheManager(stub.Url, null, Directory.CreateTempSubdirectory().FullName, null, 0, () => false, Directory.CreateTempSubdirectory().FullName);
+        cache.OnSyncStatusReport += (id, _, status) => { if (status == "complete") File.Delete(cache.GetLocalPath(id)!); return Task.CompletedTask; };
+        await cache.HandleFileManifest(new FileManifestMessage { Files = { new FileManifestEntry { FileId = "gone", FileName = "gone.wav", SizeBytes = size } } });
+
+        // The sweep started after the sync must end, not spin a thread on the missing file.
+        var before = ThreadCpu();
+        await Task.Delay(2000);
+        Assert.DoesNotContain(ThreadCpu(), t => before.TryGetValue(t.Key, out var cpu) && t.Value - cpu > TimeSpan.FromSeconds(1));
+        await stub.App.StopAsync();
+    }
+
+    private static Dictionary<int, TimeSpan> ThreadCpu()
+    {
+        var cpu = new Dictionary<int, TimeSpan>();
+        foreach (ProcessThread thread in Process.GetCurrentProcess().Threads)
+            try { cpu[thread.Id] = thread.TotalProcessorTime; } catch { } // the thread has ended
+        return cpu;
+    }
+
+    [Fact]
     public async Task HotSet_CopiesScheduledAndFrequentFilesToRam_EvictsTheRest()
     {
         var (first, sd, meta) = NewCache();
@@ -104,5 +130,21 @@ public class PlaybackTests
         await WaitUntil(() => cache.RamHotCount == 2 && cache.IsHot("often") && !File.Exists(Path.Combine(ram, "stale.wav")));
         Assert.Equal(Path.Combine(ram, "next.wav"), cache.GetLocalPath("next"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(sd, "next.wav")), File.ReadAllBytes(Path.Combine(ram, "next.wav")));
+    }
+
+    [Fact]
+    public async Task HotSet_StaysUnderTheRamCap()
+    {
+        var sd = Directory.CreateTempSubdirectory().FullName;
+        WriteWav(sd, "first", 40); // 640 KB each, under a 1 MB cap on a much larger disk
+        WriteWav(sd, "second", 40);
+        var ram = Directory.CreateTempSubdirectory().FullName;
+        var cache = new FileCacheManager("http://127.0.0.1:9", null, sd, ram, 1L << 20, () => false, Directory.CreateTempSubdirectory().FullName);
+        cache.SetHotSet(["first", "second"], new HashSet<string> { "first", "second" });
+
+        await WaitUntil(() => cache.IsHot("first"));
+        await Task.Delay(500);
+        Assert.False(cache.IsHot("second"));
+        Assert.Single(Directory.GetFiles(ram));
     }
 }

@@ -704,9 +704,16 @@ public class FileCacheManager : IFileCache
         TryDelete(path);
     }
 
+    // Free space on the tmpfs, but no more than the room left under the configured cap. The margin
+    // is added to that room, so a clip needing `size + RamMarginBytes` fits only within the cap.
     private long RamFree()
     {
-        try { return _ramHotDir != null ? new DriveInfo(_ramHotDir).AvailableFreeSpace : 0; }
+        try
+        {
+            if (_ramHotDir == null) return 0;
+            var underCap = _ramCapBytes + RamMarginBytes - new DirectoryInfo(_ramHotDir).EnumerateFiles().Sum(f => f.Length);
+            return Math.Min(new DriveInfo(_ramHotDir).AvailableFreeSpace, underCap);
+        }
         catch { return 0; }
     }
 
@@ -864,8 +871,9 @@ public class FileCacheManager : IFileCache
 
             foreach (var kv in pending)
             {
-                // The file may have been evicted from SD since the snapshot.
-                if (!File.Exists(kv.Value)) continue;
+                // The file may have been evicted from SD since the snapshot, or deleted behind the
+                // index; one the index still lists is marked failed so the next pass skips it.
+                if (!File.Exists(kv.Value)) { lock (_lock) if (_sdFiles.ContainsKey(kv.Key)) _loudnessFailed.Add(kv.Key); continue; }
                 var gain = await MeasureLoudnessGainAsync(kv.Value);
                 lock (_lock)
                 {
