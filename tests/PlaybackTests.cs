@@ -93,18 +93,24 @@ public class PlaybackTests
         cache.OnSyncStatusReport += (id, _, status) => { if (status == "complete") File.Delete(cache.GetLocalPath(id)!); return Task.CompletedTask; };
         await cache.HandleFileManifest(new FileManifestMessage { Files = { new FileManifestEntry { FileId = "gone", FileName = "gone.wav", SizeBytes = size } } });
 
-        // The sweep started after the sync must end, not spin a thread on the missing file.
-        var before = ThreadCpu();
+        // The sweep started after the sync must end, not spin a thread-pool worker on the missing file.
+        var before = WorkerCpu();
         await Task.Delay(2000);
-        Assert.DoesNotContain(ThreadCpu(), t => before.TryGetValue(t.Key, out var cpu) && t.Value - cpu > TimeSpan.FromSeconds(1));
+        Assert.DoesNotContain(WorkerCpu(), t => before.TryGetValue(t.Key, out var cpu) && t.Value - cpu > TimeSpan.FromSeconds(1));
         await stub.App.StopAsync();
     }
 
-    private static Dictionary<int, TimeSpan> ThreadCpu()
+    // CPU time of each thread-pool worker, picked by its Linux thread name (the JIT's own thread can be busy for seconds).
+    private static Dictionary<int, TimeSpan> WorkerCpu()
     {
         var cpu = new Dictionary<int, TimeSpan>();
         foreach (ProcessThread thread in Process.GetCurrentProcess().Threads)
-            try { cpu[thread.Id] = thread.TotalProcessorTime; } catch { } // the thread has ended
+            try
+            {
+                if (File.ReadAllText($"/proc/self/task/{thread.Id}/comm").StartsWith(".NET TP Worker"))
+                    cpu[thread.Id] = thread.TotalProcessorTime;
+            }
+            catch { } // the thread has ended
         return cpu;
     }
 
