@@ -105,19 +105,8 @@ public class ConnectionTests
     [Fact]
     public async Task SilentServer_IsAbortedAfter20Seconds_AndReconnected()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var server = builder.Build();
-        server.UseWebSockets();
         var accepted = 0;
-        server.Map("/ws", async context =>
-        {
-            using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            Interlocked.Increment(ref accepted);
-            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
-        });
-        await server.StartAsync();
-        var url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var (server, url) = await StartSilentServerAsync(b => b.WebHost.UseUrls("http://127.0.0.1:0"), () => Interlocked.Increment(ref accepted));
         var connection = new ServerConnection(url.Replace("http://", "ws://") + "/ws", "device-1", "Test player", "audio");
         _ = connection.StartAsync();
 
@@ -157,17 +146,7 @@ public class ConnectionTests
         names.AddIpAddress(IPAddress.Loopback);
         request.CertificateExtensions.Add(names.Build());
         using var certificate = request.Create(ca, notBefore, notAfter, RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
-        var server = builder.Build();
-        server.UseWebSockets();
-        server.Map("/ws", async context =>
-        {
-            using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
-        });
-        await server.StartAsync();
-        var url = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var (server, url) = await StartSilentServerAsync(b => b.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate))));
         var states = new ConcurrentQueue<bool>();
         var connection = new ServerConnection(url.Replace("https://", "wss://") + "/ws", "device-1", "Test player", "audio");
         connection.OnConnectionStateChanged += states.Enqueue;
@@ -176,5 +155,22 @@ public class ConnectionTests
         await connection.DisposeAsync();
         await server.StopAsync(new CancellationTokenSource(500).Token);
         return states.First();
+    }
+
+    /// <summary>A server that accepts WebSockets at /ws and then never sends; returns it with its address.</summary>
+    private static async Task<(WebApplication Server, string Url)> StartSilentServerAsync(Action<WebApplicationBuilder> configure, Action? onAccept = null)
+    {
+        var builder = WebApplication.CreateBuilder();
+        configure(builder);
+        var server = builder.Build();
+        server.UseWebSockets();
+        server.Map("/ws", async context =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            onAccept?.Invoke();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+        });
+        await server.StartAsync();
+        return (server, server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());
     }
 }
