@@ -19,7 +19,7 @@ public class FileCacheManager : IFileCache
 {
     // SD card cache directory — files persist here between sessions
     private readonly string _sdDir;
-    // Optional M4.4 RAM hot tier: a tmpfs directory the player reads clips
+    // Optional RAM hot tier: a tmpfs directory the player reads clips
     // from when enabled. null = tier off (SD-only).
     private readonly string? _ramHotDir;
     private readonly long _ramCapBytes;
@@ -30,21 +30,21 @@ public class FileCacheManager : IFileCache
     // Callback for providing current access token
     private readonly Func<string?>? _accessTokenProvider;
     private readonly Func<bool>? _isPlayingProvider;
-    // RAM copies must leave at least 32 MB free on the tmpfs (11.1.1 guard).
+    // RAM copies must leave at least 32 MB free on the tmpfs.
     private const long RamMarginBytes = 32L * 1024 * 1024;
-    // Loudness normalization (6.2): EBU R128 integrated loudness per fileId,
+    // Loudness normalization: EBU R128 integrated loudness per fileId,
     // persisted so each file is analyzed once. Measured by a low-priority
     // background sweep after manifest sync; playback applies the cached gain
     // as a pre-EQ decoder gain.
     private readonly string _loudnessPath;
     private const double LoudnessTargetLufs = -16.0;
     private const double LoudnessMaxGainDb = 12.0; // don't boost a quiet file more than this
-    // Play frequency (M4.4): decayed per-file play count driving hot-tier
+    // Play frequency: decayed per-file play count driving hot-tier
     // candidacy (complement to the rule-schedule hot set).
     private readonly string _freqPath;
     private const double FreqHalfLifeDays = 7.0;
     private const double FreqMinScore = 1.0; // below this = effectively never played
-    // SD headroom kept free on top of incoming downloads (M6.5 disk guard).
+    // SD headroom kept free on top of incoming downloads (disk guard).
     private const long SdFreeMarginBytes = 100L * 1024 * 1024;
 
     // Track which files are cached: fileId → local path
@@ -55,12 +55,12 @@ public class FileCacheManager : IFileCache
     private readonly Dictionary<string, DateTime> _ramPromotedAt = new();
     private static readonly TimeSpan RamDwell = TimeSpan.FromSeconds(60);
     // Manifest file ids are restricted to [A-Za-z0-9_-]; anything else is
-    // rejected before it can be used as a cache key or path (M10.3).
+    // rejected before it can be used as a cache key or path.
     private static readonly Regex SafeFileIdRegex = new(@"^[A-Za-z0-9_-]+$", RegexOptions.Compiled);
-    // Extensions accepted from the file name for the cache file name (M10.3);
+    // Extensions accepted from the file name for the cache file name;
     // anything else falls back to .mp3.
     private static readonly HashSet<string> AllowedExtensions = new(StringComparer.OrdinalIgnoreCase) { ".mp3", ".wav", ".flac", ".ogg" };
-    private static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(60); // max gap between payload chunks (M10.3)
+    private static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(60); // max gap between payload chunks
 
     // Track in-flight downloads to avoid duplicates
     private readonly HashSet<string> _downloading = new();
@@ -70,7 +70,7 @@ public class FileCacheManager : IFileCache
     private volatile PrivaTia.Network.FileManifestMessage? _lastManifest;
     private readonly object _lock = new();
     private System.Threading.Timer? _retryTimer;
-    // Hot-tier reconciliation (M4.4): desired schedule (audibility order),
+    // Hot-tier reconciliation: desired schedule (audibility order),
     // currently-playing ids that must not be evicted, last computed
     // download priority.
     private readonly SemaphoreSlim _promoteGate = new(1, 1);
@@ -79,7 +79,7 @@ public class FileCacheManager : IFileCache
     // Last priority ordering handed to SetHotSet; consumed by the queue
     // builder so downloads fetch the audible playlist first.
     private volatile IReadOnlyList<string> _downloadPriority = Array.Empty<string>();
-    // Computed gain dB per file (1.5.3) + gate for single sweep.
+    // Computed gain dB per file + gate for single sweep.
     private readonly Dictionary<string, double> _loudnessGainDb = new();
     private readonly HashSet<string> _loudnessFailed = new();
     private readonly SemaphoreSlim _sweepGate = new(1, 1);
@@ -274,7 +274,7 @@ public class FileCacheManager : IFileCache
     }
 
     // Periodically re-sweep missing/failed files from the last manifest
-    // (11.2): covers files that failed earlier and never reappear in a new
+    // This covers files that failed earlier and never reappear in a new
     // file_manifest once the server's currentFileIds are already loaded.
     public async Task RetryFailedDownloads()
     {
@@ -328,7 +328,7 @@ public class FileCacheManager : IFileCache
     {
         try
         {
-            // M10.3: never trust the server-supplied file name or FileId — they
+            // Never trust the server-supplied file name or FileId — they
             // become part of the cache path. Allow-list the extension and
             // verify the final path stays inside the cache dir.
             var clientExt = Path.GetExtension(entry.FileName);
@@ -344,7 +344,7 @@ public class FileCacheManager : IFileCache
                 return;
             }
 
-            // M6.5 disk guard: evict unprotected tracks outside the manifest
+            // Disk guard: evict unprotected tracks outside the manifest
             // before giving up on the download when SD is full.
             if (!EnsureSdFreeSpace(entry.SizeBytes, entry.FileId))
             {
@@ -357,7 +357,7 @@ public class FileCacheManager : IFileCache
             var url = $"{_serverBaseUrl}/api/audio/{Uri.EscapeDataString(entry.FileId)}";
             const int maxDownloadAttempts = 3;
 
-            // M10.5: attempt loop so _downloading is always released (finally)
+            // Attempt loop so _downloading is always released (finally)
             // and each attempt carries its own cancellation token.
             for (var attempt = 1; attempt <= maxDownloadAttempts; attempt++)
             {
@@ -416,7 +416,7 @@ public class FileCacheManager : IFileCache
                                 }
                             }
                             // Yield to the player decoder so downloads never
-                            // starve audio output (6.6) — a short non-blocking
+                            // starve audio output — a short non-blocking
                             // pause only while a track is playing.
                             if (_isPlayingProvider?.Invoke() ?? true)
                                 await Task.Delay(10, cts.Token);
@@ -442,7 +442,7 @@ public class FileCacheManager : IFileCache
                         return;
                     }
 
-                    // Content-hash validation (9.1): guards against tampering/corruption
+                    // Content-hash validation: guards against tampering/corruption
                     // that file size alone can't catch. Servers without hashes (legacy)
                     // skip this — size parity is the weaker check they fall back on.
                     if (!string.IsNullOrEmpty(entry.ContentHash))
@@ -506,7 +506,7 @@ public class FileCacheManager : IFileCache
     // Ensure at least `required` bytes free on the SD card, evicting
     // unprotected SD files outside the current manifest until there's
     // room. Returns false if the partition ended up below its floor anyway
-    // (everything remaining is protected) — disk guard, M6.5.
+    // (everything remaining is protected) — disk guard.
     private bool EnsureSdFreeSpace(long sizeBytes, string keepFileId)
     {
         // Example: a 5 MB file needs 105 MB free before the download starts.
@@ -550,7 +550,7 @@ public class FileCacheManager : IFileCache
     public void SetHotSet(IReadOnlyList<string> scheduleOrdered, IReadOnlySet<string> protectedSet)
     {
         // Always recorded: the download queue uses it even with the RAM
-        // tier off, ordering downloads by actual audibility (M4.4 addendum).
+        // tier off, ordering downloads by actual audibility.
         _downloadPriority = scheduleOrdered;
         if (!RamTier) return;
         _desiredSchedule = scheduleOrdered;
@@ -564,7 +564,7 @@ public class FileCacheManager : IFileCache
     // clips not desired (unless protected), then copy SD->RAM in audibility
     // order, rank-guarded so a less-needed clip never evicts a better one.
     // Single-flight via a gate mutex; chunk-yield copy so the decoder
-    // is not starved (11.1.3).
+    // is not starved.
     private async Task ReconcileHotSetAsync()
     {
         if (!RamTier) return;
@@ -657,7 +657,7 @@ public class FileCacheManager : IFileCache
     }
 
     // Copy SD->RAM in 1 MB chunks with a small inter-chunk yield while audio
-    // is playing so the decoder stays fed (11.1.3). Stage to a temp FILE on
+    // is playing so the decoder stays fed. Stage to a temp FILE on
     // the same tmpfs then move (a player never sees a partial file). Never
     // throws.
     private async Task PromoteCopyAsync(string fileId, string sdPath)
@@ -717,7 +717,7 @@ public class FileCacheManager : IFileCache
         catch { return 0; }
     }
 
-    // Chunk-copy with an inter-chunk yield while audio is playing (11.1.3).
+    // Chunk-copy with an inter-chunk yield while audio is playing.
     private async Task CopyThrottledAsync(string src, string dst)
     {
         await using var inFs = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
@@ -771,7 +771,7 @@ public class FileCacheManager : IFileCache
         return rec.Score * Math.Pow(0.5, days / FreqHalfLifeDays);
     }
 
-    // Decay-ranked snapshot of ids above the min-play floor (9.2). Cheap
+    // Decay-ranked snapshot of ids above the min-play floor. Cheap
     // — called once per reconcile, not per clip.
     private List<string> TopFrequentSnapshot()
     {
@@ -820,7 +820,7 @@ public class FileCacheManager : IFileCache
     /// </summary>
     private sealed class FreqRecord { public double Score { get; set; } public DateTime Last { get; set; } }
 
-    // Streamed SHA-256 of a file on disk (9.1) — content validation
+    // Streamed SHA-256 of a file on disk — content validation
     // supplementing the size-parity check.
     private static async Task<string> ComputeSha256Async(string path, System.Threading.CancellationToken ct)
     {
@@ -835,7 +835,7 @@ public class FileCacheManager : IFileCache
         try { if (!string.IsNullOrEmpty(path) && File.Exists(path)) File.Delete(path); } catch { }
     }
 
-    // ---- Loudness normalization (6.2) -------------------------------------
+    // ---- Loudness normalization -------------------------------------------
 
     public double GetLoudnessGainDb(string fileId)
     {
@@ -894,7 +894,7 @@ public class FileCacheManager : IFileCache
     }
 
     // Pass 1 of loudnorm measurement: returns the gain (dB) to apply so the
-    // track lands at -16 LUFS (with headroom clamp, M6.2), or null on any
+    // track lands at -16 LUFS (with headroom clamp), or null on any
     // error/timeout. Measurement only — applied pre-EQ by the player.
     private async Task<double?> MeasureLoudnessGainAsync(string path)
     {
@@ -949,7 +949,7 @@ public class FileCacheManager : IFileCache
             // Example: input -30 LUFS gives +14, clamped to +12. Input -2 gives -14, clamped to
             // -12.
             var gain = Math.Clamp(LoudnessTargetLufs - inputI, -12.0, LoudnessMaxGainDb);
-            // True-peak headroom clamp (6.2): gain must not push peaks above
+            // True-peak headroom clamp: gain must not push peaks above
             // about -1 dBTP. If true peaks weren't estimated, gain alone.
             if (TryReadJsonDouble(root, "input_tp", out var inputTp))
             {
