@@ -67,13 +67,13 @@ public class AudioSyncManager
     }
 
     /// <summary>
-    /// Called after RPi boot to restore the learned global speed from CacheManifest.
+    /// Called after RPi boot to restore the learned global speed from the device settings.
     /// Must be called before any audio plays.
     /// </summary>
     public void SetInitialGlobalSpeed(double speed)
     {
         // Values outside 0.99–1.01, including NaN, are ignored and speed stays 1.0.
-        if (speed >= 0.99 && speed <= 1.01)
+        if (speed >= 1.0 - MAX_GLOBAL_SPEED_OFFSET && speed <= 1.0 + MAX_GLOBAL_SPEED_OFFSET)
         {
             _globalSpeed = speed;
             _speedUsedThisTrack = speed;
@@ -156,7 +156,7 @@ public class AudioSyncManager
 
         // Resolve current playback position from schedule.
         // referenceTimeMs = when this run's first slot airs (UTC epoch ms).
-        var (index, slot, referenceTimeMs, localNow, resolvedTZ) = ResolveCurrentPlayback();
+        var (index, slot, referenceTimeMs, localNow, _) = ResolveCurrentPlayback();
         CurrentSlotIndex = index;
         if (slot?.FileId != null)
         {
@@ -255,7 +255,7 @@ public class AudioSyncManager
         var expectedPos = ComputeExpectedPosition();
 
         // Run starts too far in the future: restart the track from zero instead.
-        if (expectedPos < (-MAX_START_BACKDATE_SEC))
+        if (expectedPos < -MAX_START_BACKDATE_SEC)
         {
             Console.WriteLine($"[Sync] Run start {expectedPos:F1}s in the future for {slot.FileName}, starting from 0");
             RestartTrackFromZero(slot, localPath, nowMs);
@@ -431,14 +431,12 @@ public class AudioSyncManager
         var tzId = _scheduleResolver.TimeZone ?? "Pacific/Auckland";
 
         DateTime localNow;
-        TimeOnly localTimeOnly;
         try
         {
             var tz = TimeZoneInfo.FindSystemTimeZoneById(tzId);
-            var nowUtc = DateTime.UtcNow;
             // The smoothed offset shifts UTC before conversion, so slot lookup follows the
             // corrected clock, not the raw device clock.
-            localNow = TimeZoneInfo.ConvertTimeFromUtc(nowUtc.AddMilliseconds(_appliedOffsetMs), tz);
+            localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMilliseconds(_appliedOffsetMs), tz);
         }
         catch
         {
@@ -446,8 +444,7 @@ public class AudioSyncManager
             return (-1, null, 0L, default, tzId);
         }
 
-        localTimeOnly = TimeOnly.FromDateTime(localNow);
-        var (index, slot) = _scheduleResolver.FindActiveSlot(localTimeOnly);
+        var (index, slot) = _scheduleResolver.FindActiveSlot(TimeOnly.FromDateTime(localNow));
         if (slot == null || index < 0) return (-1, null, 0L, localNow, tzId);
 
         // Walk back through consecutive slots that share the same file
@@ -545,8 +542,7 @@ public class AudioSyncManager
         try
         {
             var tz = TimeZoneInfo.FindSystemTimeZoneById(tzId);
-            var nowUtc = DateTime.UtcNow;
-            var localNow = TimeZoneInfo.ConvertTimeFromUtc(nowUtc, tz);
+            var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tz);
             return localNow.ToString("yyyy-MM-dd");
         }
         catch { return null; }
@@ -581,10 +577,9 @@ public class AudioSyncManager
             if (localSlotStart > localNow) localSlotStart = localSlotStart.AddDays(-1);
 
             // A time skipped by a DST change is moved forward by the daylight delta.
-            var isTimeInvalid   = tz.IsInvalidTime(localSlotStart);
             // A local time that was skipped at a clock change does not exist, so it is moved
             // forward by the rule's delta, or by 1 hour if no rule is found.
-            if (isTimeInvalid)
+            if (tz.IsInvalidTime(localSlotStart))
             {
                 var rule = tz.GetAdjustmentRules()
                     .FirstOrDefault(r => localSlotStart.Date >= r.DateStart && localSlotStart.Date <= r.DateEnd);
@@ -592,8 +587,7 @@ public class AudioSyncManager
                 localSlotStart = localSlotStart.Add(delta);
             }
 
-            var isTimeAmbiguous = tz.IsAmbiguousTime(localSlotStart);
-            if (isTimeAmbiguous)
+            if (tz.IsAmbiguousTime(localSlotStart))
             {
                 // Use the larger UTC offset as the time is ambiguous
                 var offsets = tz.GetAmbiguousTimeOffsets(localSlotStart);
@@ -601,13 +595,10 @@ public class AudioSyncManager
                 // of the repeated hour.
                 var utcOffset = offsets.Max();
 
-                var dto = new DateTimeOffset(localSlotStart, utcOffset);
-                return dto.ToUnixTimeMilliseconds();
+                return new DateTimeOffset(localSlotStart, utcOffset).ToUnixTimeMilliseconds();
             }
 
-            var utcSlotStart = TimeZoneInfo.ConvertTimeToUtc(localSlotStart, tz);
-            var dateTimeOffset = new DateTimeOffset(utcSlotStart);
-            return dateTimeOffset.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(localSlotStart, tz)).ToUnixTimeMilliseconds();
         }
         catch
         {
