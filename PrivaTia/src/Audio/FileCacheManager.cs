@@ -67,7 +67,7 @@ public class FileCacheManager : IFileCache
     // Track failed downloads for retry
     private readonly HashSet<string> _failedDownloads = new();
     // Last manifest received, used by the retry sweep to re-queue failures
-    private volatile PrivaTia.Network.FileManifestMessage? _lastManifest;
+    private volatile FileManifestMessage? _lastManifest;
     private readonly object _lock = new();
     private System.Threading.Timer? _retryTimer;
     // Hot-tier reconciliation: desired schedule (audibility order),
@@ -173,8 +173,7 @@ public class FileCacheManager : IFileCache
     {
         try
         {
-            var files = Directory.GetFiles(dir);
-            foreach (var file in files)
+            foreach (var file in Directory.GetFiles(dir))
             {
                 var ext = Path.GetExtension(file);
                 // A leftover .part or .tmp is a partial copy. Indexing it would later serve a
@@ -370,7 +369,7 @@ public class FileCacheManager : IFileCache
                     Console.WriteLine($"[Cache] Downloading {entry.FileName} ({entry.SizeBytes} bytes) attempt {attempt}/{maxDownloadAttempts}...");
                     if (OnSyncStatusReport != null)
                         await OnSyncStatusReport(entry.FileId, 0, "downloading");
-                    using var cts = new System.Threading.CancellationTokenSource();
+                    using var cts = new CancellationTokenSource();
                     // One token is used for headers, reads, writes and hashing. The window is
                     // reset per chunk, so 60 s covers any single gap, not the whole file.
                     cts.CancelAfter(ReadTimeout);
@@ -822,7 +821,7 @@ public class FileCacheManager : IFileCache
 
     // Streamed SHA-256 of a file on disk — content validation
     // supplementing the size-parity check.
-    private static async Task<string> ComputeSha256Async(string path, System.Threading.CancellationToken ct)
+    private static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
     {
         await using var stream = File.OpenRead(path);
         using var sha = SHA256.Create();
@@ -900,8 +899,8 @@ public class FileCacheManager : IFileCache
     {
         try
         {
-            using var proc = new System.Diagnostics.Process();
-            proc.StartInfo = new System.Diagnostics.ProcessStartInfo("ffmpeg")
+            using var proc = new Process();
+            proc.StartInfo = new ProcessStartInfo("ffmpeg")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -948,7 +947,7 @@ public class FileCacheManager : IFileCache
 
             // Example: input -30 LUFS gives +14, clamped to +12. Input -2 gives -14, clamped to
             // -12.
-            var gain = Math.Clamp(LoudnessTargetLufs - inputI, -12.0, LoudnessMaxGainDb);
+            var gain = Math.Clamp(LoudnessTargetLufs - inputI, -LoudnessMaxGainDb, LoudnessMaxGainDb);
             // True-peak headroom clamp: gain must not push peaks above
             // about -1 dBTP. If true peaks weren't estimated, gain alone.
             if (TryReadJsonDouble(root, "input_tp", out var inputTp))
