@@ -99,11 +99,10 @@ public class ServerConnection : IDisposable, IAsyncDisposable
             // everything.
             var connCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             _connCts = connCts;
-            ClientWebSocket? socket = null;
             try
             {
                 // Connect
-                socket = await ConnectWebSocket(connCts.Token);
+                var socket = await ConnectWebSocket(connCts.Token);
                 // The backoff resets only after ConnectAsync succeeds. Repeated handshake failures
                 // therefore keep doubling the delay.
                 _reconnectDelayMs = 1_000; // Reset on successful connect
@@ -199,8 +198,6 @@ public class ServerConnection : IDisposable, IAsyncDisposable
                 // 1000, 2000, 4000, … 32000, 60000, 60000 ms, each plus 0–999 ms of jitter.
                 _reconnectDelayMs = Math.Min(_reconnectDelayMs * 2, 60_000);
             }
-
-            socket = null;
         }
     }
 
@@ -328,7 +325,7 @@ public class ServerConnection : IDisposable, IAsyncDisposable
                     }
                     else
                     {
-                        using var ms = new System.IO.MemoryStream();
+                        using var ms = new MemoryStream();
                         ms.Write(buffer, 0, result.Count);
                         bool aborted = false;
                         while (!result.EndOfMessage)
@@ -761,8 +758,7 @@ public class ServerConnection : IDisposable, IAsyncDisposable
                 if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
                 if (ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
 
-                var ipProps = ni.GetIPProperties();
-                foreach (var addr in ipProps.UnicastAddresses)
+                foreach (var addr in ni.GetIPProperties().UnicastAddresses)
                 {
                     if (addr.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
