@@ -23,10 +23,9 @@ namespace CalsaLia.Player.Desktop
             try { VelopackApp.Build().Run(); }
             catch (Exception vpEx) { Console.WriteLine($"[Update] Velopack init: {vpEx.Message}"); }
 
-            bool createdNew;
             // Asks for initial ownership; createdNew is false when another process already holds
             // this name.
-            _singleInstance = new Mutex(true, "LorreVan_SingleInstance", out createdNew);
+            _singleInstance = new Mutex(true, "LorreVan_SingleInstance", out var createdNew);
             if (!createdNew)
             {
                 Console.WriteLine("[Startup] Another instance is already running. Exiting.");
