@@ -91,8 +91,8 @@ public class AudioSyncManager
     public double ClockOffsetMs
     {
         // Interlocked 64-bit access avoids a torn read on ARM.
-        get => BitConverter.Int64BitsToDouble(System.Threading.Interlocked.Read(ref _clockOffsetBits));
-        set => System.Threading.Interlocked.Exchange(ref _clockOffsetBits, BitConverter.DoubleToInt64Bits(value));
+        get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _clockOffsetBits));
+        set => Interlocked.Exchange(ref _clockOffsetBits, BitConverter.DoubleToInt64Bits(value));
     }
     private long _clockOffsetBits;
 

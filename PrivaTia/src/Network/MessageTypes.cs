@@ -4,7 +4,7 @@ public static class MessageTypes
 {
     /// <summary>
     /// These values are the wire names of messages, so changing one breaks compatibility with the
-    /// server.
+    /// server. This first group goes from the server to the device.
     /// </summary>
     public const string PlaybackState = "playbackState";
     public const string ScheduleData = "scheduleData";
@@ -21,7 +21,7 @@ public static class MessageTypes
     public const string Resync = "resync";
 
     /// <summary>
-    /// The names from here on form a second group, separated by a blank line from the ones above.
+    /// Sent by the device, besides clockPong, the server's answer to clockPing.
     /// </summary>
     public const string Register = "register";
     public const string Heartbeat = "heartbeat";
