@@ -576,7 +576,6 @@ public class AudioSyncManager
             // 00:30 resolves to yesterday at 23:00.
             if (localSlotStart > localNow) localSlotStart = localSlotStart.AddDays(-1);
 
-            // A time skipped by a DST change is moved forward by the daylight delta.
             // A local time that was skipped at a clock change does not exist, so it is moved
             // forward by the rule's delta, or by 1 hour if no rule is found.
             if (tz.IsInvalidTime(localSlotStart))

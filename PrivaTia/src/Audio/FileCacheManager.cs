@@ -272,7 +272,7 @@ public class FileCacheManager : IFileCache
         StartLoudnessSweep();
     }
 
-    // Periodically re-sweep missing/failed files from the last manifest
+    // Periodically re-sweep missing/failed files from the last manifest.
     // This covers files that failed earlier and never reappear in a new
     // file_manifest once the server's currentFileIds are already loaded.
     public async Task RetryFailedDownloads()
